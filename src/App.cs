@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net.Http;
+using System.Text;
 using Android.Content;
 using Android.Locations;
 using Android.Net;
@@ -83,6 +85,9 @@ namespace SolvoTia
 						Cmd.CommandText = "CREATE TABLE OrderDetails (TransID INTEGER, ProductID INTEGER, PriceID INTEGER, ToppingID INTEGER, CartDate DATETIME, Quantity INTEGER, SalePrice REAL, PRIMARY KEY(TransID, ProductID, PriceID, ToppingID))";
 						Cmd.ExecuteNonQuery();
 
+						Cmd.CommandText = "CREATE TABLE Shops (ShopID INTEGER PRIMARY KEY, ShopName TEXT, Phone TEXT, PostCode TEXT, Address TEXT, Latitude REAL, Longitude REAL, Distance REAL)";
+						Cmd.ExecuteNonQuery();
+
 						Cmd.CommandText = "CREATE TABLE OrderTotal (TransID INTEGER, ProductID INTEGER, PriceID INTEGER, ToppingID INTEGER, CartDate DATETIME, Quantity INTEGER, SalePrice REAL, PRIMARY KEY(TransID, ProductID, PriceID, ToppingID))";
 						Cmd.ExecuteNonQuery();
 
@@ -128,7 +133,7 @@ namespace SolvoTia
 
 				if( PostData.IndexOf( "JSON Error", StringComparison.Ordinal ) >= 0 )
 				{
-					Error = "Unable To Get Category - " + PostData.Substring( PostData.IndexOf( "JSON Error - ", StringComparison.Ordinal ) + 1 );
+					Error = "Unable To Get Category - " + PostData.Substring( PostData.IndexOf( "JSON Error - ", StringComparison.Ordinal ) + 13 );
 					return Error;
 				}
 
@@ -223,7 +228,7 @@ namespace SolvoTia
 
 				if( PostData.IndexOf( "JSON Error", StringComparison.Ordinal ) >= 0 )
 				{
-					Error = "Unable To Get Product - " + PostData.Substring( PostData.IndexOf( "JSON Error - ", StringComparison.Ordinal ) + 1 );
+					Error = "Unable To Get Product - " + PostData.Substring( PostData.IndexOf( "JSON Error - ", StringComparison.Ordinal ) + 13 );
 					return Error;
 				}
 
@@ -322,7 +327,7 @@ namespace SolvoTia
 
 				if( PostData.IndexOf( "JSON Error", StringComparison.Ordinal ) >= 0 )
 				{
-					Error = "Unable To Get Product Prices - " + PostData.Substring( PostData.IndexOf( "JSON Error - ", StringComparison.Ordinal ) + 1 );
+					Error = "Unable To Get Product Prices - " + PostData.Substring( PostData.IndexOf( "JSON Error - ", StringComparison.Ordinal ) + 13 );
 					return Error;
 				}
 
@@ -419,7 +424,7 @@ namespace SolvoTia
 
 				if( PostData.IndexOf( "JSON Error", StringComparison.Ordinal ) >= 0 )
 				{
-					Error = "Unable To Get Product Toppings - " + PostData.Substring( PostData.IndexOf( "JSON Error - ", StringComparison.Ordinal ) + 1 );
+					Error = "Unable To Get Product Toppings - " + PostData.Substring( PostData.IndexOf( "JSON Error - ", StringComparison.Ordinal ) + 13 );
 					return Error;
 				}
 
@@ -560,6 +565,23 @@ namespace SolvoTia
 				"}}";
 		}
 
+		public static string SendJson(string PostData)
+		{
+			try
+			{
+				using( HttpClient Client = new HttpClient() )
+				{
+					HttpResponseMessage Reply = Client.PostAsync( ServerUrl, new StringContent( PostData, Encoding.UTF8, "application/json" ) ).Result;
+					return Reply.Content.ReadAsStringAsync().Result;
+				}
+			}
+			catch
+			{
+				// Can't connect ....
+				return "";
+			}
+		}
+
 		public static void SendLocation()
 		{
 			// Send Driver Location ....
@@ -578,7 +600,7 @@ namespace SolvoTia
 					if( PostData == "" || PostData.IndexOf( "JSON Error", StringComparison.Ordinal ) >= 0 )
 					{
 						// Try again in 5 seconds ....
-						DriverRefreshTime = DateTime.Now.Subtract (new TimeSpan(0, 0, 5));
+						DriverRefreshTime = DateTime.Now.Subtract (new TimeSpan(0, 0, 25));
 					}
 					else
 					{
@@ -588,7 +610,7 @@ namespace SolvoTia
 				catch
 				{
 					// Skip to try later ....
-					DriverRefreshTime = DateTime.Now.Subtract (new TimeSpan(0, 0, 5));
+					DriverRefreshTime = DateTime.Now.Subtract (new TimeSpan(0, 0, 25));
 				}
 			}
 		}
@@ -647,7 +669,7 @@ namespace SolvoTia
 
 				if( PostData.IndexOf( "JSON Error", StringComparison.Ordinal ) >= 0 )
 				{
-					Error = "Unable To Get Jobs - " + PostData.Substring( PostData.IndexOf( "JSON Error - ", StringComparison.Ordinal ) + 1 );
+					Error = "Unable To Get Jobs - " + PostData.Substring( PostData.IndexOf( "JSON Error - ", StringComparison.Ordinal ) + 13 );
 					return Error;
 				}
 

@@ -2,21 +2,16 @@ using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;
-using Android.Runtime;
 using Android.Support.Design.Widget;
 using Android.Support.V4.View;
 using Android.Support.V4.Widget;
 using Android.Support.V7.App;
 using Android.Views;
 using Android.Widget;
-using SolvoTia.Models;
 using System;
 using System.Threading;
 using Android.Graphics;
 using Android.Support.V7.Widget;
-using Android.Animation;
-using Android.Support.V4.Content;
-using SolvoTia.Dialog;
 using Newtonsoft.Json;
 
 
@@ -172,8 +167,9 @@ namespace SolvoTia
 
                 Thread.Sleep(10000);
 
+                int page = imageValue;
                 RunOnUiThread(() => {
-                    mPager.SetCurrentItem(imageValue, true);
+                    mPager.SetCurrentItem(page, true);
                 });
 
             }
