@@ -19,15 +19,15 @@ namespace SolvoTia
 	{
 
 		public readonly string logTag = "LocationService";
-		public static string ServerUrl = "http://www.driverapp.example/api/shop/index.php";
+		public static string ServerUrl = "https://www.driverapp.example/api/shop/index.php";
 		public static string DBPath = Path.Combine( System.Environment.GetFolderPath( System.Environment.SpecialFolder.Personal ), "EPOS_Food.db");
 		public static string DBConn = String.Format("Data Source={0};Version=3;", DBPath);
 		public static string DeviceID = "";
 		public static bool LocationStarted = false;
 		public static double Latitude = 0.00;
 		public static double Longitude = 0.00;
-		public static string DriverUserName = "";
-		public static string DriverPassword = "";
+		public static string DriverUserName = "driver@driverapp.example";
+		public static string DriverPassword = "PASSWORD_PLACEHOLDER";
 		public static DateTime DriverRefreshTime = new DateTime( 2000, 1, 1);
 		public static bool ReloadJobs = true;
 		public static string Version = "0.00";
@@ -553,8 +553,8 @@ namespace SolvoTia
 				"\"DocDate\": \"" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\"," +
 				"\"AppVer\": \"" + Version + "\"," +
 				"\"AppPackage\":\"" + Version + "\"," +
-				"\"UserName\":\"driver@driverapp.example\"," +
-				"\"Password\":\"PASSWORD_PLACEHOLDER\"" +
+				"\"UserName\":\"" + UserName + "\"," +
+				"\"Password\":\"" + Password + "\"" +
 				"},\"Body\":{" +
 				"[ExtraJson]" +
 				"\"PostCode\": \"AB1 2CD\"," +

@@ -100,6 +100,11 @@ public class AppTests
         var json = JObject.Parse(App.GetJson("GetShops").Replace("[ExtraJson]", ""));
         Assert.Equal("GetShops", (string)json["Head"]["DocType"]);
         Assert.Equal("device-1", (string)json["Body"]["DeviceToken"]);
+        var driver = (App.DriverUserName, App.DriverPassword);
+        (App.DriverUserName, App.DriverPassword) = ("ann", "secret");
+        json = JObject.Parse(App.GetJson("Refresh").Replace("[ExtraJson]", ""));
+        (App.DriverUserName, App.DriverPassword) = driver;
+        Assert.Equal("ann|secret", json["Head"]["UserName"] + "|" + json["Head"]["Password"]);
     }
 
     [Fact]
