@@ -522,16 +522,16 @@ namespace SolvoTia
 			}
 			else
 			{
-				AlertDialog.Builder which = new AlertDialog.Builder( MyContext );
-				which.SetTitle( "Location Services Not Active" );
-				which.SetMessage( "Please enable Location Services and GPS" );
-				which.SetPositiveButton("Enable", (senderAlert, args) =>
+				AlertDialog.Builder Alert = new AlertDialog.Builder( MyContext );
+				Alert.SetTitle( "Location Services Not Active" );
+				Alert.SetMessage( "Please enable Location Services and GPS" );
+				Alert.SetPositiveButton("Enable", (senderAlert, args) =>
 				{
 					Intent Intent2 = new Intent(Android.Provider.Settings.ActionLocationSourceSettings);
                     MyContext.StartActivity( Intent2 );
 				});
 
-				AlertDialog Dialog = which.Create();
+				AlertDialog Dialog = Alert.Create();
                 Dialog.SetCanceledOnTouchOutside( false );
                 Dialog.Show();
 				Flag = true;
